@@ -57,7 +57,7 @@ namespace QuaraRex
       // check for updates
       try
       {
-        var webClient = new WebClient();
+        using var webClient = new WebClient();
         if(bool.Parse(configInfo.values["DOWNLOAD_VERSION_FILE"]))
         {
           webClient.DownloadFile(new Uri(configInfo.values["VERSION_URL"]), updateVersionPath);
@@ -124,7 +124,7 @@ namespace QuaraRex
     /// <param name="e"></param>
     private void OnDownloadProgressChanged(object? sender, FileDownloader.DownloadProgress e)
     {
-      if(downloadStopwatch!.Elapsed.TotalSeconds > 0.5 /* 0.5 to prevent first calc from being too smol */)
+      if(downloadStopwatch!.Elapsed.TotalSeconds > 0.5 /* 0.5 to prevent first calc from being too smol */ && e.BytesReceived > 0)
       {
         if(e.BytesReceived >= e.TotalBytesToReceive && e.TotalBytesToReceive != 0) // 100%
         {
@@ -166,6 +166,13 @@ namespace QuaraRex
 
     private void OnDownloadCompleted(object? sender, System.ComponentModel.AsyncCompletedEventArgs e)
     {
+      if(e.Error != null || e.Cancelled)
+      {
+        OnError(string.Format("Error when downloading update: {0}", e.Error));
+        StartApplication();
+        return;
+      }
+
       if(Directory.Exists(applicationFolderPath)) Directory.Delete(applicationFolderPath, true);
       
       ZipFile.ExtractToDirectory(zipPath, applicationFolderPath);
